@@ -30,7 +30,8 @@ public sealed class LicenseServerClient : IDisposable
     {
         // Trimming then re-adding one slash makes relative paths like "api/v1/tbb/redeem" append
         // to the base path instead of replacing its last segment.
-        var b = (baseUrl ?? DefaultBaseUrl).TrimEnd('/');
+        // SAATHI_LICENSE_URL points the client at another server, such as a local stand-in.
+        var b = (baseUrl ?? Environment.GetEnvironmentVariable("SAATHI_LICENSE_URL") ?? DefaultBaseUrl).TrimEnd('/');
         _http = new HttpClient { BaseAddress = new Uri(b + "/"), Timeout = TimeSpan.FromSeconds(35) };
     }
 

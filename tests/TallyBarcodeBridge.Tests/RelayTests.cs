@@ -1,0 +1,84 @@
+using SaathiStubs;
+using TallyBarcodeBridge.SaathiClient.Repositories;
+using TallyBarcodeBridge.SaathiClient.Storage;
+using Xunit;
+
+namespace TallyBarcodeBridge.Tests;
+
+public class RelayTests
+{
+    private static async Task<string> SendAsync(SaathiRepository repo, IntakeKind kind, string note, string text = "INVOICE 42")
+    {
+        var path = Path.Combine(Path.GetTempPath(), "bill-" + Guid.NewGuid().ToString("N")[..6] + ".csv");
+        File.WriteAllText(path, text);
+        Assert.Null(await repo.SendDocumentAsync(path, kind, note));
+        return path;
+    }
+
+    [Fact]
+    public async Task SendDocument_ComesBackWithKindNoteAndSender()
+    {
+        using var session = Stand.Session(await Stand.PairAsync());
+        await SendAsync(session.Repo!, IntakeKind.BankStatement, "March statement");
+        var sub = Assert.Single(session.Repo!.MySubmissions());
+        Assert.Equal(("bank-statement", "March statement", "Asha Rani Rao", "queued"), (sub.Kind, sub.Note, sub.UploaderName, sub.Status));
+        Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM"), sub.Period);
+    }
+
+    [Fact]
+    public async Task CaReview_ShowsAfterRefresh()
+    {
+        using var session = Stand.Session(await Stand.PairAsync());
+        await SendAsync(session.Repo!, IntakeKind.Invoice, "");
+        var id = session.Repo!.MySubmissions()[0].Id;
+        await Stand.CaAsync("/ca/submissions/" + id, """{"status":"posted","note":"Booked","reviewedVoucherNo":"PUR-7"}""");
+        Assert.Equal("queued", session.Repo.MySubmissions()[0].Status);
+        await session.Repo.TriggerRefreshAsync();
+        var sub = session.Repo.MySubmissions()[0];
+        Assert.Equal(("posted", "Booked", "PUR-7"), (sub.Status, sub.Note, sub.ReviewedVoucherNo));
+    }
+
+    [Fact]
+    public async Task OpenSubmission_GivesTheSameBytesAndName()
+    {
+        using var session = Stand.Session(await Stand.PairAsync());
+        var path = await SendAsync(session.Repo!, IntakeKind.Receipt, "", "Paid ₹1,180 on 3 March");
+        var doc = await session.Repo!.OpenSubmissionAsync(session.Repo.MySubmissions()[0]);
+        Assert.Equal(File.ReadAllBytes(path), doc.Value.Bytes);
+        Assert.Equal(Path.GetFileName(path), doc.Value.Filename);
+    }
+
+    [Fact]
+    public async Task Reminders_FromTheCa_AreListed_AndOneMarkedCompletedStaysGone()
+    {
+        var pc = await Stand.PairAsync();
+        using var session = Stand.Session(pc);
+        await Stand.CaAsync("/ca/reminders", """{"reminderKind":"gstr-due","messageTemplate":"File GSTR-3B by the 20th","flaggedBy":"CA Mehta"}""");
+        await session.Repo!.TriggerRefreshAsync();
+        var rem = Assert.Single(session.Repo.MyReminders(), r => r.Message == "File GSTR-3B by the 20th");
+        Assert.Equal(("gstr-due", "CA Mehta"), (rem.Kind, rem.FlaggedBy));
+
+        Assert.True(await session.Repo.MarkReminderCompletedAsync(rem.Id));
+        session.CompletedReminders!.Add(rem.Id);
+        Assert.DoesNotContain(session.Repo.MyReminders(), r => r.Id == rem.Id);
+        Assert.True(new CompletedRemindersStore(pc.RelayPairId).Contains(rem.Id));
+        Assert.False(await session.Repo.MarkReminderCompletedAsync(999_999));
+    }
+
+    [Fact]
+    public async Task UnreachableRelay_SendSaysSo_AndTheLastListsStay()
+    {
+        var relay = new StubServer(Stand.FreePort(), "1.0.0");
+        relay.Start();
+        using var session = Stand.Session(await Stand.PairAsync(relay));
+        await SendAsync(session.Repo!, IntakeKind.Other, "first");
+        relay.Dispose();
+
+        var path = Path.Combine(Path.GetTempPath(), "second.csv");
+        File.WriteAllText(path, "x");
+        Assert.Equal("Could not reach your CA's relay. Check your internet and try again.",
+            await session.Repo!.SendDocumentAsync(path, IntakeKind.Other, "second"));
+        await session.Repo.TriggerRefreshAsync();
+        Assert.Equal("first", Assert.Single(session.Repo.MySubmissions()).Note);
+    }
+}
