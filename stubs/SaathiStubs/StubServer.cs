@@ -10,7 +10,7 @@ namespace SaathiStubs;
 
 public sealed class StubServer : IDisposable
 {
-    private sealed class Pair { public string PhoneId = "", TokenHash = "", Name = "", Role = "", Company = ""; }
+    private sealed class Pair { public string PhoneId = "", TokenHash = "", Name = ""; }
     private sealed class Submission
     {
         public string Id = "", PairId = "", Kind = "", FileName = "", ContentType = "", Status = "queued";
@@ -31,8 +31,8 @@ public sealed class StubServer : IDisposable
     private int _nextId;
 
     public string BaseUrl { get; }
-    public string InstallId { get; } = "iid-" + Guid.NewGuid().ToString("N")[..8];
-    public string Company { get; set; } = "Demo Traders Pvt Ltd";
+    private readonly string _installId = "iid-" + Guid.NewGuid().ToString("N")[..8];
+    private const string Company = "Demo Traders Pvt Ltd";
 
     public StubServer(int port, string updateVersion)
     {
@@ -58,12 +58,12 @@ public sealed class StubServer : IDisposable
     public void Dispose() => _listener.Close();
 
     /// <summary>A fresh invite link, as a paired desktop shows to invite another device.</summary>
-    public string NewInviteLink(string role = "Accountant")
+    public string NewInviteLink()
     {
         var ott = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         lock (_gate) _invites[ott] = DateTime.UtcNow;
-        return $"casaathi://pair?mode=internet&relay={Uri.EscapeDataString(BaseUrl)}&iid={InstallId}" +
-               $"&ott={Uri.EscapeDataString(ott)}&role={role}&company={Uri.EscapeDataString(Company)}";
+        return $"casaathi://pair?mode=internet&relay={Uri.EscapeDataString(BaseUrl)}&iid={_installId}" +
+               $"&ott={Uri.EscapeDataString(ott)}&role=Accountant&company={Uri.EscapeDataString(Company)}";
     }
 
     private void Handle(HttpListenerContext ctx)
@@ -147,11 +147,11 @@ public sealed class StubServer : IDisposable
         var pair = new Pair
         {
             PhoneId = body.GetProperty("phoneId").GetString()!, TokenHash = body.GetProperty("deviceTokenHash").GetString()!,
-            Name = body.TryGetProperty("userFullName", out var n) ? n.GetString() ?? "" : "", Role = "Accountant", Company = Company,
+            Name = body.TryGetProperty("userFullName", out var n) ? n.GetString() ?? "" : "",
         };
         _pairs[pairId] = pair;
         Console.WriteLine($"Paired {pairId} for {pair.Name} ({pair.PhoneId})");
-        Reply(res, 200, new { pairId, installId = InstallId, relayBaseUrl = BaseUrl, role = pair.Role, tallyCompany = pair.Company });
+        Reply(res, 200, new { pairId, installId = _installId, relayBaseUrl = BaseUrl, role = "Accountant", tallyCompany = Company });
     }
 
     private void Device(HttpListenerRequest req, HttpListenerResponse res, string[] seg, JsonElement body)

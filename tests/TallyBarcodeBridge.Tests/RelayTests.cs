@@ -1,4 +1,5 @@
 using SaathiStubs;
+using TallyBarcodeBridge.SaathiClient.Models;
 using TallyBarcodeBridge.SaathiClient.Repositories;
 using TallyBarcodeBridge.SaathiClient.Storage;
 using Xunit;
@@ -48,18 +49,31 @@ public class RelayTests
         Assert.Equal(Path.GetFileName(path), doc.Value.Filename);
     }
 
+    private static async Task<PendingReminder> RemindAsync(SaathiRepository repo, string message)
+    {
+        await Stand.CaAsync("/ca/reminders", $$"""{"reminderKind":"gstr-due","messageTemplate":"{{message}}","flaggedBy":"CA Mehta"}""");
+        await repo.TriggerRefreshAsync();
+        return Assert.Single(repo.MyReminders(), r => r.Message == message);
+    }
+
     [Fact]
-    public async Task Reminders_FromTheCa_AreListed_AndOneMarkedCompletedStaysGone()
+    public async Task Reminders_FromTheCa_AreListed()
+    {
+        using var session = Stand.Session(await Stand.PairAsync());
+        var rem = await RemindAsync(session.Repo!, "File GSTR-3B by the 20th");
+        Assert.Equal(("gstr-due", "CA Mehta"), (rem.Kind, rem.FlaggedBy));
+        Assert.NotNull(rem.FlaggedAt);
+    }
+
+    [Fact]
+    public async Task MarkCompleted_IsRecordedByTheRelay_AndKeptAcrossARestart()
     {
         var pc = await Stand.PairAsync();
         using var session = Stand.Session(pc);
-        await Stand.CaAsync("/ca/reminders", """{"reminderKind":"gstr-due","messageTemplate":"File GSTR-3B by the 20th","flaggedBy":"CA Mehta"}""");
-        await session.Repo!.TriggerRefreshAsync();
-        var rem = Assert.Single(session.Repo.MyReminders(), r => r.Message == "File GSTR-3B by the 20th");
-        Assert.Equal(("gstr-due", "CA Mehta"), (rem.Kind, rem.FlaggedBy));
-
-        Assert.True(await session.Repo.MarkReminderCompletedAsync(rem.Id));
+        var rem = await RemindAsync(session.Repo!, "Send the March bank statement");
+        Assert.True(await session.Repo!.MarkReminderCompletedAsync(rem.Id));
         session.CompletedReminders!.Add(rem.Id);
+        await session.Repo.TriggerRefreshAsync();
         Assert.DoesNotContain(session.Repo.MyReminders(), r => r.Id == rem.Id);
         Assert.True(new CompletedRemindersStore(pc.RelayPairId).Contains(rem.Id));
         Assert.False(await session.Repo.MarkReminderCompletedAsync(999_999));

@@ -8,12 +8,12 @@ namespace TallyBarcodeBridge.SaathiClient.Relay;
 
 /// <summary>
 /// Fetches the pair's submissions and reminders from the relay, at once and then every
-/// <see cref="Interval"/>, and keeps each good answer in the <see cref="ApiCache"/>. A failed fetch
+/// thirty seconds, and keeps each good answer in the <see cref="ApiCache"/>. A failed fetch
 /// is logged and the last lists stay.
 /// </summary>
 public sealed class RelayInboxPoller : IDisposable
 {
-    public static TimeSpan Interval { get; set; } = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan Interval = TimeSpan.FromSeconds(30);
 
     private readonly PairedPc _pc;
     private readonly ApiCache _cache;
@@ -41,7 +41,7 @@ public sealed class RelayInboxPoller : IDisposable
     public void Start() => _timer = new Timer(_ => _ = PollAsync(), null, TimeSpan.Zero, Interval);
 
     /// <summary>Fetches both lists now; returns when both fetches have ended.</summary>
-    public async Task PollAsync()
+    internal async Task PollAsync()
     {
         foreach (var list in new[] { "submissions", "reminders" })
         {

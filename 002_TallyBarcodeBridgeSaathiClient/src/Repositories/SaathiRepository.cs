@@ -37,6 +37,9 @@ public sealed class SaathiRepository
     /// <summary>Uploads the file to the CA. Null when the relay has it, else the text to show.</summary>
     public async Task<string?> SendDocumentAsync(string path, IntakeKind kind, string note)
     {
+        byte[] bytes;
+        try { bytes = File.ReadAllBytes(path); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return "Couldn't read the file: " + ex.Message; }
         try
         {
             var body = new Dictionary<string, object?>
@@ -51,7 +54,7 @@ public sealed class SaathiRepository
                 ["note"] = note,
                 ["fileName"] = Path.GetFileName(path),
                 ["contentType"] = ContentType(path),
-                ["dataBase64"] = Convert.ToBase64String(File.ReadAllBytes(path)),
+                ["dataBase64"] = Convert.ToBase64String(bytes),
             };
             using var resp = await _poller.Http.PostAsJsonAsync("submissions", body);
             if (!resp.IsSuccessStatusCode)
@@ -64,7 +67,6 @@ public sealed class SaathiRepository
             await _poller.PollAsync();
             return null;
         }
-        catch (IOException ex) { return "Couldn't read the file: " + ex.Message; }
         catch (Exception ex)
         {
             _log.Warning(ex, "Sending {Path} failed", path);
@@ -97,9 +99,7 @@ public sealed class SaathiRepository
         try
         {
             using var resp = await _poller.Http.PostAsync($"reminders/{id}/complete", null);
-            if (!resp.IsSuccessStatusCode) return false;
-            await _poller.PollAsync();
-            return true;
+            return resp.IsSuccessStatusCode;
         }
         catch (Exception ex)
         {
