@@ -27,6 +27,17 @@ public class RelayTests
     }
 
     [Fact]
+    public async Task SendDocument_Failures_ShowTheRelaysTextOrTheFileError()
+    {
+        var pc = await Stand.PairAsync();
+        using var session = Stand.Session(new PairedPc { RelayBaseUrl = pc.RelayBaseUrl, RelayPairId = pc.RelayPairId, DeviceToken = "not-the-token" });
+        var path = Path.Combine(Path.GetTempPath(), "refused.csv");
+        File.WriteAllText(path, "x");
+        Assert.Equal("This PC isn't paired with the relay.", await session.Repo!.SendDocumentAsync(path, IntakeKind.Invoice, ""));
+        Assert.StartsWith("Couldn't read the file: ", await session.Repo.SendDocumentAsync(path + ".missing", IntakeKind.Invoice, ""));
+    }
+
+    [Fact]
     public async Task CaReview_ShowsAfterRefresh()
     {
         using var session = Stand.Session(await Stand.PairAsync());
