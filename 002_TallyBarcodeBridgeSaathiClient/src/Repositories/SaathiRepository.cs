@@ -13,6 +13,8 @@ namespace TallyBarcodeBridge.SaathiClient.Repositories;
 /// </summary>
 public sealed class SaathiRepository
 {
+    private const string Unreachable = "Could not reach your CA's relay. Check your internet and try again.";
+
     private readonly PairedPc _pc;
     private readonly ApiCache _cache;
     private readonly RelayInboxPoller _poller;
@@ -70,7 +72,7 @@ public sealed class SaathiRepository
         catch (Exception ex)
         {
             _log.Warning(ex, "Sending {Path} failed", path);
-            return "Could not reach your CA's relay. Check your internet and try again.";
+            return Unreachable;
         }
     }
 
@@ -90,7 +92,7 @@ public sealed class SaathiRepository
         catch (Exception ex)
         {
             _log.Warning(ex, "Opening submission {Id} failed", s.Id);
-            return Result<RelayDocument>.Err("Could not reach your CA's relay. Check your internet and try again.");
+            return Result<RelayDocument>.Err(Unreachable);
         }
     }
 
