@@ -5,8 +5,10 @@ using TallyBarcodeBridge.App.Update;
 
 namespace TallyBarcodeBridge.SaathiStaff.App.Forms;
 
+/// <summary>
 /// The main window: the brand band with "Check for Updates" and "Unpair this PC", and the home
 /// dashboard whose tiles open the session's forms.
+/// </summary>
 public sealed class StaffShellForm : Form
 {
     private static readonly UpdateProduct Product = new()
