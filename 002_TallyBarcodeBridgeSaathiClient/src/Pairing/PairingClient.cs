@@ -155,6 +155,14 @@ public sealed class PairingClient
         {
             return Result<PairedPc>.Err("Couldn't reach the relay in time. Check your internet and try again.");
         }
+        catch (JsonException)
+        {
+            return Result<PairedPc>.Err("The relay sent an unreadable response. Try again.");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return Result<PairedPc>.Err("Couldn't save the pairing on this PC: " + ex.Message);
+        }
         catch (Exception)
         {
             return Result<PairedPc>.Err("No internet connection. Connect to Wi-Fi and try again.");

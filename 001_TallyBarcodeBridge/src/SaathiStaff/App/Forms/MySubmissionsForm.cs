@@ -161,7 +161,8 @@ public sealed class MySubmissionsForm : Form
         finally
         {
             _openBtn.Text = "Open document";
-            _openBtn.Enabled = _list.SelectedItems.Count > 0;
+            _openBtn.Enabled = _list.SelectedItems.Count > 0 &&
+                _list.SelectedItems[0].Tag is SaathiSubmission sel && sel.Status != "pending";
         }
     }
 
