@@ -75,9 +75,7 @@ public sealed class MySubmissionsForm : Form
         _list.Columns.Add("Status", 150);
         _list.Columns.Add("Note", 200);
         _list.Columns.Add("Voucher #", 110);
-        // Only rows whose status is not "pending" can be opened.
-        _list.SelectedIndexChanged += (_, _) => _openBtn.Enabled = _list.SelectedItems.Count > 0 &&
-            _list.SelectedItems[0].Tag is SaathiSubmission s && s.Status != "pending";
+        _list.SelectedIndexChanged += (_, _) => _openBtn.Enabled = CanOpenSelected;
 
         // Shares the list's bounds; Reload shows exactly one of the two.
         _empty.SetBounds(24, 130, 590, 60);
@@ -115,6 +113,10 @@ public sealed class MySubmissionsForm : Form
         _empty.Visible = subs.Count == 0;
         _list.Visible = subs.Count > 0;
     }
+
+    // Only rows whose status is not "pending" can be opened.
+    private bool CanOpenSelected => _list.SelectedItems.Count > 0 &&
+        _list.SelectedItems[0].Tag is SaathiSubmission s && s.Status != "pending";
 
     private async Task OpenSelectedAsync()
     {
@@ -161,8 +163,7 @@ public sealed class MySubmissionsForm : Form
         finally
         {
             _openBtn.Text = "Open document";
-            _openBtn.Enabled = _list.SelectedItems.Count > 0 &&
-                _list.SelectedItems[0].Tag is SaathiSubmission sel && sel.Status != "pending";
+            _openBtn.Enabled = CanOpenSelected;
         }
     }
 
