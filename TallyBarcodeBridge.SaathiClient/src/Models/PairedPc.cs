@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace TallyBarcodeBridge.SaathiClient.Models;
 
 /// <summary>
-/// A PC this mobile client is paired with (Instance 2) — plain shared data from
+/// A PC this mobile client is paired with — plain shared data from
 /// <c>PairDeviceShared</c>. Run on Android it always uses the internet relay; the desktop's LAN
 /// transport is never used.
 /// </summary>

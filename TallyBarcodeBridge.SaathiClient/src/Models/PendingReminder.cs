@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace TallyBarcodeBridge.SaathiClient.Models;
 
 /// <summary>
-/// A queued reminder with just the fields Instance 2's Reminders card needs to render.
+/// A queued reminder with just the fields the Reminders card needs to render.
 /// </summary>
 public sealed class PendingReminder
 {

@@ -4,14 +4,14 @@ using System.Collections.Generic;
 namespace TallyBarcodeBridge.SaathiClient.Pairing;
 
 /// <summary>
-/// A parsed pair token from the &quot;Pair with code&quot; wizard (mobile Instance 2).
+/// A parsed pair token from the &quot;Pair with code&quot; wizard.
 ///
 /// • <c>code</c> — a plain pair code from the CA. Redeemed over the INTERNET via the
 ///   cloud licence server (<c>/api/v1/tbb/redeem</c>); the response carries the paired PC's
-///   device token + relay URL. No desktop scan needed (Phase 1).
+///   device token + relay URL. No desktop scan needed.
 /// • <c>internet</c> — the <c>casaathi://pair?…</c> deep link a paired desktop TBB shows for
 ///   inviting ANOTHER phone. Redeemed straight against the relay as a device with the carried
-///   one-time invite (Phase 2); no cloud server involved.
+///   one-time invite; no cloud server involved.
 /// </summary>
 public sealed class PairToken
 {
@@ -24,8 +24,8 @@ public sealed class PairToken
     public string? WorkerId { get; init; }
     public string? UserFullName { get; init; }            // optional personalisation carried in the link
 
-    public bool IsPairCode => Mode == "code";             // cloud licence server (Phase 1)
-    public bool IsInternet => Mode == "internet";         // relay invite, no cloud server (Phase 2)
+    public bool IsPairCode => Mode == "code";             // cloud licence server
+    public bool IsInternet => Mode == "internet";         // relay invite, no cloud server
 
     /// <summary>Parse a scanned / pasted string. Accepts a plain pair code or a <c>casaathi://pair</c> deep link.</summary>
     public static PairToken? TryParse(string? input)

@@ -10,7 +10,7 @@ namespace TallyBarcodeBridge.SaathiClient.Pairing;
 /// Redeems a pair code and stores the resulting credential locally. The staff member's
 /// full name is required here and pinned on the credential.
 /// <para>
-/// Same-Wi-Fi tokens (no Internet) hit <c>POST /api/client/pair</c> on the companion itself.
+/// Pair codes go to the cloud licence server's <c>POST /api/v1/tbb/redeem</c>.
 /// Internet tokens hit the relay's <c>POST /api/v1/install/redeem-pair-code</c>.
 /// Either way the result is a phoneId + device token.
 /// </para>
@@ -55,7 +55,7 @@ public sealed class PairingClient
                 osVersion, deviceLabel, ct);
     }
 
-    /// <summary>Same-Wi-Fi: redeems the code through <see cref="LicenseServerClient"/>.</summary>
+    /// <summary>Pair code: redeems the code through <see cref="LicenseServerClient"/>.</summary>
     private async Task<Result<PairedPc>> RedeemViaPairCodeAsync(
         PairToken token, string name, string deviceToken, string deviceTokenHash,
         string phoneId, string osVersion, string? deviceLabel, CancellationToken ct)
