@@ -68,7 +68,7 @@ public sealed class PairToken
                 // An empty value such as "ott=" passes this check because ParseQuery stores ""
                 // rather than null; only a missing key rejects.
                 if (relay is null || iid is null || ott is null) return null;
-                return new PairToken { Mode = "internet", Token = ott!, RelayBaseUrl = relay, InstallId = iid,
+                return new PairToken { Mode = "internet", Token = ott, RelayBaseUrl = relay, InstallId = iid,
                     Role = q.GetValueOrDefault("role"), TallyCompany = company, WorkerId = worker };
             }
             // Any other mode is rejected — only cloud pair codes + relay invites are supported.

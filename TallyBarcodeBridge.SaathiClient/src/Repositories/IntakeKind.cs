@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using TallyBarcodeBridge.SaathiClient.Models;
-
 namespace TallyBarcodeBridge.SaathiClient.Repositories;
 
 /// <summary>Which kind of document a submission is (Invoice / Bank statement / Payment receipt / Other).</summary>

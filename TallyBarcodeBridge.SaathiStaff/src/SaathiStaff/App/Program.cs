@@ -20,7 +20,7 @@ internal static class Program
         var logger = new LoggerConfiguration()
             .MinimumLevel.Information()
             .WriteTo.File(Path.Combine(SaathiPaths.LogDir, "saathi-staff-.log"),
-                rollingInterval: Serilog.RollingInterval.Day,
+                rollingInterval: RollingInterval.Day,
                 fileSizeLimitBytes: 1024L * 1024 * 1024,
                 retainedFileCountLimit: 14,
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")

@@ -176,8 +176,7 @@ public sealed class RemindersForm : Form
         // A timestamp without an offset parses as Unspecified, and ToLocalTime then treats it as
         // UTC.
         dt = dt.ToLocalTime();
-        var now = DateTime.Now;
-        var diff = now - dt;
+        var diff = DateTime.Now - dt;
         // A time in the future gives a negative difference and also shows "just now".
         if (diff.TotalMinutes < 1) return "just now";
         if (diff.TotalMinutes < 60) return $"{(int)diff.TotalMinutes}m ago";
